@@ -27,7 +27,7 @@ namespace KingDbReader
                 nvc.Add("key", key);
                 nvc.Add("value", value);
 
-                byte[] responsebytes = myWebClient.UploadValues("https://licenseserver.vendor.example/license/addCustomerLog", "POST", nvc);
+                byte[] responsebytes = myWebClient.UploadValues(Program.LicenseServer + "/license/addCustomerLog", "POST", nvc);
 
                 string result = System.Text.Encoding.UTF8.GetString(responsebytes);
             }

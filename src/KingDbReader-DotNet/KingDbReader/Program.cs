@@ -8,6 +8,7 @@ using System.Text;
 using System.Reflection;
 using System.Collections.Specialized;
 using System.Globalization;
+using System.Security.Cryptography;
 
 namespace KingDbReader
 {
@@ -19,6 +20,19 @@ namespace KingDbReader
         private const string programFolderPath = @"C:\Evbefen\KING-DatabaseReader\";
         private const string updateFolderPath = @"C:\Evbefen\KING-DatabaseReader\UpdateData\";
         private const string dbFolderPath = @"C:\Evbefen\KING-DatabaseReader\db\";
+
+        private static bool IsDebugMode = false;
+        private static bool IsDevelopment = false;
+        private static bool IsLimited = false;
+        private static bool IsWebservices = false;
+        private static bool Is2BA = false;
+        private static bool enableWebservicesLoop = true;
+
+        // Adres van de licentie- en updateserver, in te stellen met de omgevingsvariabele EVBEFEN_LICENSESERVER
+        internal static string LicenseServer
+        {
+            get { return Environment.GetEnvironmentVariable("EVBEFEN_LICENSESERVER") ?? "https://licenseserver.vendor.example"; }
+        }
 
         static void Main(string[] args)
         {
@@ -119,7 +133,7 @@ namespace KingDbReader
                     {
                         File.Delete("C:\\Evbefen\\KING-DatabaseReader\\UpdateData\\update.exe");
                         WebClient wcExe = new System.Net.WebClient();
-                        wcExe.DownloadFile("https://licenseserver.vendor.example/release/getLatest", "C:\\Evbefen\\KING-DatabaseReader\\UpdateData\\update.exe");
+                        wcExe.DownloadFile(LicenseServer + "/release/getLatest", "C:\\Evbefen\\KING-DatabaseReader\\UpdateData\\update.exe");
 
                         String strCurrentVersion = AssemblyName.GetAssemblyName(programFilePath).Version.ToString();
                         strLatestVersion = AssemblyName.GetAssemblyName("C:\\Evbefen\\KING-DatabaseReader\\UpdateData\\update.exe").Version.ToString();
@@ -404,7 +418,8 @@ namespace KingDbReader
                                 else
                                 {
                                     int skipRowsMultiple = 0;
-                                    for (int x = 1; x <= requests; x++)
+                                    // Met --limited alleen het eerste request (rowsPerRequest rijen) versturen
+                                    for (int x = 1; x <= (IsLimited ? 1 : requests); x++)
                                     {
                                         skipRowsMultiple = rowsPerRequest * (x - 1);
                                         Console.Write("Inlezen van '" + dbTable.Trim() + "' (request " + x + " van " + requests + ")...");
@@ -471,7 +486,7 @@ namespace KingDbReader
                         customerLog(config.LicenseKey, "Info", "Images synchroniseren");
                         PushAllImages(config.Database, config.Username, config.Password, config.ImageFolder, config.ReportURL, config.LicenseKey, IsDebugMode, fullSync);
 
-                        File.WriteAllText(dbFolderPath + config.LicenseKey + @"\NOOVI_IMAGES.db", nowStr);
+                        File.WriteAllText(dbFolderPath + config.LicenseKey + @"\EVBEFEN_IMAGES.db", nowStr);
                     }
                     if (updateVrImages)
                     {
@@ -480,7 +495,7 @@ namespace KingDbReader
                         customerLog(config.LicenseKey, "Info", "VR Images synchroniseren");
                         PushAllVrijeRubriekImages(config.Database, config.Username, config.Password, config.ImageFolder, config.ReportURL, config.LicenseKey, IsDebugMode, fullSync);
 
-                        File.WriteAllText(dbFolderPath + config.LicenseKey + @"\NOOVI_VR_IMAGES.db", nowStr);
+                        File.WriteAllText(dbFolderPath + config.LicenseKey + @"\EVBEFEN_VR_IMAGES.db", nowStr);
                     }
                     if (updateVrFiles)
                     {
@@ -489,7 +504,7 @@ namespace KingDbReader
                         customerLog(config.LicenseKey, "Info", "VR Bestanden synchroniseren");
                         PushAllVrijeRubriekBestanden(config.Database, config.Username, config.Password, config.ImageFolder, config.ReportURL, config.LicenseKey, IsDebugMode, fullSync);
 
-                        File.WriteAllText(dbFolderPath + config.LicenseKey + @"\NOOVI_VR_FILES.db", nowStr);
+                        File.WriteAllText(dbFolderPath + config.LicenseKey + @"\EVBEFEN_VR_FILES.db", nowStr);
                     }
 
                     customerLog(config.LicenseKey, "Info", "Synchronisatie voltooid");
@@ -513,18 +528,46 @@ namespace KingDbReader
                 data["metadata_license_key"] = license;
                 data["key"] = key;
                 data["value"] = value;
-                var response = wb.UploadValues("https://licenseserver.vendor.example/license/addCustomerLog", "POST", data);
+                var response = wb.UploadValues(LicenseServer + "/license/addCustomerLog", "POST", data);
                 String responseString = Encoding.UTF8.GetString(response);
             }
 
             return true;
         }
 
+        private static string sha1(string text)
+        {
+            using (SHA1 hasher = SHA1.Create())
+            {
+                return BitConverter.ToString(hasher.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLower();
+            }
+        }
+
+        // Laat de Evbefen WebServiceConnector weten welk King nummer een item heeft gekregen
+        private static void sendUpdate(string updateURL, string type, int evbefenId, int kingId)
+        {
+            new WebClient().DownloadString(updateURL + "&request=update&type=" + type + "&evbefen_id=" + evbefenId + "&king_id=" + kingId);
+        }
+
+        // De nieuwste regels uit een Windows event log, een regel per melding
+        private static string getEventLog(string logName)
+        {
+            String output = "";
+            EventLog eventLog = new EventLog(logName);
+            int count = eventLog.Entries.Count;
+            for (int i = count - 1; i >= 0 && i >= count - 50; i--)
+            {
+                EventLogEntry entry = eventLog.Entries[i];
+                output += entry.TimeGenerated.ToString("s") + " " + entry.EntryType + " " + entry.Source + ": " + entry.Message + "\n";
+            }
+            return output;
+        }
+
         private static Boolean IsLicenseValid(String configLicenseKey, String configReportURL)
         {
             try
             {
-                return new WebClient().DownloadString("https://licenseserver.vendor.example/license/check/" + configLicenseKey + "/" + Base64Encode(configReportURL)) == "OK" ? true : false;
+                return new WebClient().DownloadString(LicenseServer + "/license/check/" + configLicenseKey + "/" + Base64Encode(configReportURL)) == "OK" ? true : false;
             }
             catch (Exception ex)
             {
