@@ -32,25 +32,20 @@ namespace KingDbReader
                 requestStream.Write(body, 0, body.Length);
             }
 
+            WebResponse response;
             try
             {
-                using (WebResponse response = request.GetResponse())
-                using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-                {
-                    return reader.ReadToEnd();
-                }
+                response = request.GetResponse();
             }
-            catch (WebException e)
+            catch (WebException e) when (e.Response != null)
             {
                 // King antwoordt met een foutcode en een body; die body geven we door zodat de aanroeper hem logt
-                if (e.Response == null)
-                {
-                    throw;
-                }
-                using (StreamReader reader = new StreamReader(e.Response.GetResponseStream(), Encoding.UTF8))
-                {
-                    return reader.ReadToEnd();
-                }
+                response = e.Response;
+            }
+            using (response)
+            using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+            {
+                return reader.ReadToEnd();
             }
         }
     }
