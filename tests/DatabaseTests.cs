@@ -100,6 +100,8 @@ namespace KingDbReader.Tests
         {
             File.WriteAllText(Path.Combine(stands.Folder, "images") + "\\kraan.jpg", "JPEG kraan");
 
+            // A push to a hub that can't be reached leaves the image to be pushed the next time
+            Stands.Call("PushAllImages", Database, "dba", "sql", Path.Combine(stands.Folder, "images"), "http://127.0.0.1:18099/report", Stands.Key, false, false);
             Push("PushAllImages");
             string pushed = LastReceived();
             Assert.StartsWith("?image=1&key=" + Stands.Key + "\n", pushed);

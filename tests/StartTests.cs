@@ -103,6 +103,10 @@ namespace KingDbReader.Tests
             Assert.Contains("King Database Reader heeft de update (9.0.0.0) geinstalleerd.", stands.Run(Installed, ""));
             Assert.Equal(new Version(9, 0, 0, 0), VersionOf(Installed));
             Assert.Equal(new Version(1, 0, 0, 0), VersionOf(Previous));
+
+            Release(new Version(10, 0, 0, 0));
+            Assert.Contains("King Database Reader heeft de update (10.0.0.0) geinstalleerd.", stands.Run(Previous, ""));
+            Assert.Equal(new Version(10, 0, 0, 0), VersionOf(Installed));
         }
 
         public void Dispose()

@@ -84,7 +84,7 @@ namespace KingDbReader.Tests
                 + "\"suppliers\":[],\"features\":[],\"eans\":[]}]}");
             stands.Put("2ba_purchaseunits", "{\"purchaseunits\":[{\"data\":{\"ArtikelNummer\":\"2BA-1\",\"Eenheid\":\"Doos\"},\"metadata\":{\"evbefen_id\":\"7\"}}]}");
 
-            Program.process2ba(Stands.KingPort, "DemoArt", Cryptor.EncryptString("geheim"), updateURL, Stands.Key, images);
+            Assert.True(Program.process2ba(Stands.KingPort, "DemoArt", Cryptor.EncryptString("geheim"), updateURL, Stands.Key, images));
 
             Dictionary<string, List<Dictionary<string, object>>> king = stands.King.Added;
             Assert.Equal("Leverancier BV", king["Crediteur_ToevoegenWijzigen"][0]["Naam"]);

@@ -83,7 +83,7 @@ namespace KingDbReader {
                     foreach (var s2ba in parsed2ba["featuretypes"])
                     {
                         iResult = w.featuretypeCreate(s2ba["data"], LicenseKey);
-                        if (iResult != 0) sendUpdate(UpdateURL, "2ba_featuretype", int.Parse(s2ba["metadata"]["evbefen_id"]), 1);
+                        if (iResult != -1) sendUpdate(UpdateURL, "2ba_featuretype", int.Parse(s2ba["metadata"]["evbefen_id"]), 1);
                     }
                 }
                 else
@@ -207,7 +207,7 @@ namespace KingDbReader {
             }
 
             w.verwerkPrijswijzigingen();
-            return false;
+            return true;
         }
 
         private static bool IsPathInFolder(string folder, string path)

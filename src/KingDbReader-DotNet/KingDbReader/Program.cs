@@ -124,8 +124,8 @@ namespace KingDbReader
                 }
                 else
                 {
-                    double currentAppVersion = 0;
-                    double remoteAppVersion = 0;
+                    Version currentAppVersion = new Version();
+                    Version remoteAppVersion = new Version();
                     String strLatestVersion = "unknown";
 
                     Console.WriteLine("AUTOMATISCHE UPDATES\n\nVerbinding maken met update-server...");
@@ -138,11 +138,8 @@ namespace KingDbReader
                         String strCurrentVersion = AssemblyName.GetAssemblyName(programFilePath).Version.ToString();
                         strLatestVersion = AssemblyName.GetAssemblyName("C:\\Evbefen\\KING-DatabaseReader\\UpdateData\\update.exe").Version.ToString();
 
-                        Double vLength = Math.Pow(10, Convert.ToDouble(strCurrentVersion.Length) - 3);
-                        Double vLatestLength = Math.Pow(10, Convert.ToDouble(strLatestVersion.Length) - 3);
-
-                        currentAppVersion = Convert.ToDouble(strCurrentVersion.Replace(".", ""), System.Globalization.CultureInfo.InvariantCulture.NumberFormat) / vLength;
-                        remoteAppVersion = Convert.ToDouble(strLatestVersion.Replace(".", ""), System.Globalization.CultureInfo.InvariantCulture.NumberFormat) / vLatestLength;
+                        currentAppVersion = new Version(strCurrentVersion);
+                        remoteAppVersion = new Version(strLatestVersion);
 
                         Console.WriteLine("Geinstalleerde versie: " + strCurrentVersion);
                         Console.WriteLine("Nieuwste versie: " + strLatestVersion);
@@ -326,6 +323,7 @@ namespace KingDbReader
                         }
 
                         Directory.CreateDirectory(dbFolderPath + @"\" + config.LicenseKey + @"\images");
+                        Directory.CreateDirectory(dbFolderPath + @"\" + config.LicenseKey + @"\files");
                     }
                     else
                     {
@@ -392,16 +390,6 @@ namespace KingDbReader
                                     Console.Write(" gereed.\n");
                                     Result += "</export_tables>";
 
-                                    try
-                                    {
-                                        DateTime now = DateTime.Now;
-                                        File.WriteAllText(dbFolderPath + config.LicenseKey + "\\" + dbTable.Trim() + ".db", now.AddMinutes(-120).ToString("s"));
-                                    }
-                                    catch (Exception ex)
-                                    {
-                                        customerLog(config.LicenseKey, "Error", ex.ToString());
-                                    }
-
                                     using (var wb = new WebClient())
                                     {
                                         var data = new NameValueCollection();
@@ -413,6 +401,16 @@ namespace KingDbReader
                                         Console.WriteLine(response);
                                         Console.WriteLine("Data uit '" + dbTable.Trim() + "' gesynchroniseerd (single request)");
                                         customerLog(config.LicenseKey, "Sync", "Data uit '" + dbTable.Trim() + "' gesynchroniseerd (single request)");
+                                    }
+
+                                    try
+                                    {
+                                        DateTime now = DateTime.Now;
+                                        File.WriteAllText(dbFolderPath + config.LicenseKey + "\\" + dbTable.Trim() + ".db", now.AddMinutes(-120).ToString("s"));
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        customerLog(config.LicenseKey, "Error", ex.ToString());
                                     }
                                 }
                                 else

@@ -422,7 +422,6 @@ namespace KingDbReader
                     var sha1Hash = sha1(result);
                     if (lastPush != sha1Hash)
                     {
-                        File.WriteAllText(dbFolderPath + configLicenseKey + "\\images\\" + imageId + ".db", sha1Hash);
                         Console.Write("Pushen van image: " + imageId);
                         using (var client = new WebClient())
                         {
@@ -432,6 +431,7 @@ namespace KingDbReader
                             Console.Write(" - gepushed.\n");
                             Console.WriteLine(System.Text.Encoding.UTF8.GetString(response));
                         }
+                        File.WriteAllText(dbFolderPath + configLicenseKey + "\\images\\" + imageId + ".db", sha1Hash);
                     } else
                     {
                         Console.WriteLine("Overslaan van image: "+ imageId);
@@ -576,7 +576,6 @@ namespace KingDbReader
                             sha1hash = sha1(result);
                             if (lastPush != sha1hash)
                             {
-                                File.WriteAllText(dbFolderPath + configLicenseKey + "\\images\\" + catId + "_" + artGid + ".db", sha1hash);
                                 Console.Write("Pushen van VR image: " + artGid);
                                 using (var client = new WebClient())
                                 {
@@ -586,6 +585,7 @@ namespace KingDbReader
                                     Console.Write(" - gepushed.\n");
                                     Console.WriteLine(System.Text.Encoding.UTF8.GetString(response));
                                 }
+                                File.WriteAllText(dbFolderPath + configLicenseKey + "\\images\\" + catId + "_" + artGid + ".db", sha1hash);
                             }
                             else
                             {
