@@ -18,7 +18,7 @@ namespace KingDbReader {
          */
         public static bool process2ba (string WebServicesPort, string WebServicesAdministration, string WebServicesPassword, string UpdateURL, string LicenseKey, string imageFolder) {
 
-            WebserviceConnector w = new WebserviceConnector(WebServicesPort, WebServicesAdministration, Cryptor.DecryptString(WebServicesPassword));
+            WebserviceConnector webservice = new WebserviceConnector(WebServicesPort, WebServicesAdministration, Cryptor.DecryptString(WebServicesPassword));
 
             Console.WriteLine("King WebServices: localhost:" + WebServicesPort);
             Console.WriteLine("Evbefen WebServiceConnector: " + UpdateURL);
@@ -51,7 +51,7 @@ namespace KingDbReader {
                     iResult = 0;
                     foreach (var s2ba in parsed2ba["suppliers"])
                     {
-                        iResult = w.supplierCreate(s2ba["data"], LicenseKey);
+                        iResult = webservice.supplierCreate(s2ba["data"], LicenseKey);
                         if (iResult != -1) sendUpdate(UpdateURL, "2ba_supplier", int.Parse(s2ba["metadata"]["evbefen_id"]), iResult);
                     }
                 }
@@ -82,7 +82,7 @@ namespace KingDbReader {
                     iResult = 0;
                     foreach (var s2ba in parsed2ba["featuretypes"])
                     {
-                        iResult = w.featuretypeCreate(s2ba["data"], LicenseKey);
+                        iResult = webservice.featuretypeCreate(s2ba["data"], LicenseKey);
                         if (iResult != -1) sendUpdate(UpdateURL, "2ba_featuretype", int.Parse(s2ba["metadata"]["evbefen_id"]), 1);
                     }
                 }
@@ -143,24 +143,24 @@ namespace KingDbReader {
                         {
                         }
 
-                        iResult = w.productCreate(s2ba["data"], LicenseKey);
+                        iResult = webservice.productCreate(s2ba["data"], LicenseKey);
                         if (iResult != -1)
                         {
                             sendUpdate(UpdateURL, "2ba_product", int.Parse(s2ba["metadata"]["evbefen_id"]), 1);
                             
                             // process relations (suppliers, features, ean's)
                             foreach (var s2baRelSup in s2ba["suppliers"]) {
-                                iResult = w.productSupplierCreate(s2baRelSup["data"], LicenseKey);
+                                iResult = webservice.productSupplierCreate(s2baRelSup["data"], LicenseKey);
                             }
 
                             foreach (var s2baRelFea in s2ba["features"])
                             {
-                                iResult = w.vrijerubriekUpdate(s2baRelFea["data"], LicenseKey);
+                                iResult = webservice.vrijerubriekUpdate(s2baRelFea["data"], LicenseKey);
                             }
 
                             foreach (var s2baRelEan in s2ba["eans"])
                             {
-                                iResult = w.eanUpdate(s2baRelEan["data"], LicenseKey);
+                                iResult = webservice.eanUpdate(s2baRelEan["data"], LicenseKey);
                             }
                         }
                     }
@@ -191,7 +191,7 @@ namespace KingDbReader {
                     iResult = 0;
                     foreach (var s2ba in parsed2ba["purchaseunits"])
                     {
-                        iResult = w.purchaseunitCreate(s2ba["data"], LicenseKey);
+                        iResult = webservice.purchaseunitCreate(s2ba["data"], LicenseKey);
                         if (iResult != -1) sendUpdate(UpdateURL, "2ba_purchaseunit", int.Parse(s2ba["metadata"]["evbefen_id"]), 1);
                     }
                 }
@@ -206,7 +206,7 @@ namespace KingDbReader {
                 return false;
             }
 
-            w.verwerkPrijswijzigingen();
+            webservice.verwerkPrijswijzigingen();
             return true;
         }
 

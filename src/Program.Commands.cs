@@ -79,11 +79,11 @@ namespace KingDbReader
 
         public static bool releaseLockManual(string WebServicesPort, string WebServicesAdministration, string WebServicesPassword, string UpdateURL, int order_id)
         {
-            WebserviceConnector WS = new WebserviceConnector(WebServicesPort, WebServicesAdministration, Cryptor.DecryptString(WebServicesPassword));
+            WebserviceConnector webservice = new WebserviceConnector(WebServicesPort, WebServicesAdministration, Cryptor.DecryptString(WebServicesPassword));
 
             Console.WriteLine("King WebServices: localhost:" + WebServicesPort);
             Console.WriteLine("Evbefen WebServiceConnector: " + UpdateURL);
-            WS.orderReleaseLock( order_id );
+            webservice.orderReleaseLock( order_id );
             Console.WriteLine("Lock op " + order_id + " opgeheven.");
 
             return true;

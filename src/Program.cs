@@ -249,13 +249,13 @@ namespace KingDbReader
                     {
                         for (int k = 1; k <= 20; k++)
                         {
-                            int ordersFound = webservices(config.WebServicesPort, config.WebServicesAdministration, config.WebServicesPassword, config.UpdateURL, config.LicenseKey);
+                            int orderNumber = webservices(config.WebServicesPort, config.WebServicesAdministration, config.WebServicesPassword, config.UpdateURL, config.LicenseKey);
 
                             // If more than 0 orders are found, send them to the ConnectHub
-                            if (ordersFound > 0)
+                            if (orderNumber > 0)
                             {
                                 String strResult = "<?xml version=\"1.0\" ?><export_tables>";
-                                strResult += ReadTableAsStringFromDatabase(config.Database, config.Username, config.Password, "tabOrderKop", config.LicenseKey, IsDebugMode, 0, 0, false, "WHERE OrkNummer = " + ordersFound.ToString());
+                                strResult += ReadTableAsStringFromDatabase(config.Database, config.Username, config.Password, "tabOrderKop", config.LicenseKey, IsDebugMode, 0, 0, false, "WHERE OrkNummer = " + orderNumber.ToString());
                                 strResult += "</export_tables>";
 
                                 using (WebClient wb1 = new WebClient())
@@ -269,7 +269,7 @@ namespace KingDbReader
                                 }
 
                                 strResult = "<?xml version=\"1.0\" ?><export_tables>";
-                                strResult += ReadTableAsStringFromDatabase(config.Database, config.Username, config.Password, "tabOrderRegel", config.LicenseKey, IsDebugMode, 0, 0, false, "WHERE OrrOrkGid = (SELECT OrkGid FROM kingSystem.tabOrderKop WHERE OrkNummer = " + ordersFound.ToString() + ")");
+                                strResult += ReadTableAsStringFromDatabase(config.Database, config.Username, config.Password, "tabOrderRegel", config.LicenseKey, IsDebugMode, 0, 0, false, "WHERE OrrOrkGid = (SELECT OrkGid FROM kingSystem.tabOrderKop WHERE OrkNummer = " + orderNumber.ToString() + ")");
                                 strResult += "</export_tables>";
 
                                 using (WebClient wb1 = new WebClient())

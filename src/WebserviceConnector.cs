@@ -40,14 +40,14 @@ namespace KingDbReader
             PostmanPat postman = new PostmanPat(WebServicesPort, WebServicesAdministration, WebServicesPassword);
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string salesProductDetailsJSON = serializer.Serialize(supplierDetails);
+            string requestBody = serializer.Serialize(supplierDetails);
 
             Console.WriteLine("2BA - Crediteur/leverancier toevoegen");
-            string salesEntryResult = postman.Post("Crediteur_ToevoegenWijzigen", salesProductDetailsJSON);
+            string response = postman.Post("Crediteur_ToevoegenWijzigen", requestBody);
 
             try
             {
-                var deserialized = serializer.Deserialize<dynamic>(salesEntryResult);
+                var deserialized = serializer.Deserialize<dynamic>(response);
                 foreach (dynamic r in deserialized)
                 {
                     return int.Parse(r["CrediteurNummer"]);
@@ -55,23 +55,23 @@ namespace KingDbReader
             }
             catch (Exception e)
             {
-                customerLog(licenseKey, "Error bij toevoegen 2BA leverancier", salesEntryResult);
+                customerLog(licenseKey, "Error bij toevoegen 2BA leverancier", response);
                 return -1;
             }
             return -1;
         }
 
-        public int featuretypeCreate(dynamic supplierDetails, string licenseKey)
+        public int featuretypeCreate(dynamic featuretypeDetails, string licenseKey)
         {
             PostmanPat postman = new PostmanPat(WebServicesPort, WebServicesAdministration, WebServicesPassword);
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string salesProductDetailsJSON = serializer.Serialize(supplierDetails);
+            string requestBody = serializer.Serialize(featuretypeDetails);
 
             try
             {
                 Console.WriteLine("2BA - Vrije rubriek toevoegen");
-                postman.Post("Artikel_Onderhoud_VrijeRubriek_ToevoegenWijzigen", salesProductDetailsJSON);
+                postman.Post("Artikel_Onderhoud_VrijeRubriek_ToevoegenWijzigen", requestBody);
                 return 1;
             }
             catch (Exception e)
@@ -81,27 +81,27 @@ namespace KingDbReader
             }
         }
 
-        public int vrijerubriekUpdate(dynamic supplierDetails, string licenseKey)
+        public int vrijerubriekUpdate(dynamic vrijeRubriekDetails, string licenseKey)
         {
             PostmanPat postman = new PostmanPat(WebServicesPort, WebServicesAdministration, WebServicesPassword);
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string salesProductDetailsJSON = serializer.Serialize(supplierDetails);
+            string requestBody = serializer.Serialize(vrijeRubriekDetails);
 
-            Console.WriteLine("Wijzigen vrije rubriek: " + supplierDetails["RubriekOmschrijving"]);
-            postman.Post("Artikel_VrijeRubriek_Wijzigen", salesProductDetailsJSON);
+            Console.WriteLine("Wijzigen vrije rubriek: " + vrijeRubriekDetails["RubriekOmschrijving"]);
+            postman.Post("Artikel_VrijeRubriek_Wijzigen", requestBody);
             return 1;
         }
 
-        public int eanUpdate(dynamic supplierDetails, string licenseKey)
+        public int eanUpdate(dynamic eanDetails, string licenseKey)
         {
             PostmanPat postman = new PostmanPat(WebServicesPort, WebServicesAdministration, WebServicesPassword);
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string salesProductDetailsJSON = serializer.Serialize(supplierDetails);
+            string requestBody = serializer.Serialize(eanDetails);
 
-            Console.WriteLine("Wijzigen EAN code: " + supplierDetails["EanCode"]);
-            postman.Post("Artikel_Ean_ToevoegenWijzigen", salesProductDetailsJSON);
+            Console.WriteLine("Wijzigen EAN code: " + eanDetails["EanCode"]);
+            postman.Post("Artikel_Ean_ToevoegenWijzigen", requestBody);
             return 1;
         }
 
@@ -114,21 +114,21 @@ namespace KingDbReader
             return 1;
         }
 
-        public int productCreate(dynamic supplierDetails, string licenseKey)
+        public int productCreate(dynamic productDetails, string licenseKey)
         {
             PostmanPat postman = new PostmanPat(WebServicesPort, WebServicesAdministration, WebServicesPassword);
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string salesProductDetailsJSON = serializer.Serialize(supplierDetails);
+            string requestBody = serializer.Serialize(productDetails);
 
             Console.WriteLine("2BA - Artikel toevoegen/wijzigen");
-            string salesEntryResult = postman.Post("Artikel_ToevoegenWijzigen", salesProductDetailsJSON);
+            string response = postman.Post("Artikel_ToevoegenWijzigen", requestBody);
 
             int status = -1;
 
             try
             {
-                var deserialized = serializer.Deserialize<dynamic>(salesEntryResult);
+                var deserialized = serializer.Deserialize<dynamic>(response);
                 foreach (dynamic r in deserialized)
                 {
                     int msg_status = r["Status"];
@@ -137,27 +137,27 @@ namespace KingDbReader
             }
             catch (Exception e)
             {
-                customerLog(licenseKey, "Error bij toevoegen 2BA product", salesEntryResult);
+                customerLog(licenseKey, "Error bij toevoegen 2BA product", response);
             }
 
             return status;
         }
 
-        public int purchaseunitCreate(dynamic supplierDetails, string licenseKey)
+        public int purchaseunitCreate(dynamic purchaseunitDetails, string licenseKey)
         {
             PostmanPat postman = new PostmanPat(WebServicesPort, WebServicesAdministration, WebServicesPassword);
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string salesProductDetailsJSON = serializer.Serialize(supplierDetails);
+            string requestBody = serializer.Serialize(purchaseunitDetails);
 
             Console.WriteLine("2BA - Inkoopeenheid toevoegen/wijzigen");
-            string salesEntryResult = postman.Post("Artikel_Leverancier_InkoopEenheid_ToevoegenWijzigen", salesProductDetailsJSON);
+            string response = postman.Post("Artikel_Leverancier_InkoopEenheid_ToevoegenWijzigen", requestBody);
 
             int status = -1;
 
             try
             {
-                var deserialized = serializer.Deserialize<dynamic>(salesEntryResult);
+                var deserialized = serializer.Deserialize<dynamic>(response);
                 foreach (dynamic r in deserialized)
                 {
                     int msg_status = r["Status"];
@@ -166,33 +166,33 @@ namespace KingDbReader
             }
             catch (Exception e)
             {
-                customerLog(licenseKey, "Error bij toevoegen 2BA inkoopeenheid", salesEntryResult);
+                customerLog(licenseKey, "Error bij toevoegen 2BA inkoopeenheid", response);
             }
 
             return status;
         }
 
-        public int productSupplierCreate(dynamic supplierDetails, string licenseKey)
+        public int productSupplierCreate(dynamic productSupplierDetails, string licenseKey)
         {
             PostmanPat postman = new PostmanPat(WebServicesPort, WebServicesAdministration, WebServicesPassword);
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string salesProductDetailsJSON = serializer.Serialize(supplierDetails);
+            string requestBody = serializer.Serialize(productSupplierDetails);
 
             Console.WriteLine("2BA - Leverancier aan product koppelen");
-            string salesEntryResult = postman.Post("Artikel_Leverancier_ToevoegenWijzigen", salesProductDetailsJSON);
+            string response = postman.Post("Artikel_Leverancier_ToevoegenWijzigen", requestBody);
 
             int status = 0;
 
             try
             {
-                var deserialized = serializer.Deserialize<dynamic>(salesEntryResult);
+                var deserialized = serializer.Deserialize<dynamic>(response);
                 foreach (dynamic r in deserialized)
                     status = r["Status"];
             }
             catch (Exception e)
             {
-                customerLog(licenseKey, "Error bij toevoegen 2BA product", salesEntryResult);
+                customerLog(licenseKey, "Error bij toevoegen 2BA product", response);
             }
 
             return status;
@@ -203,15 +203,15 @@ namespace KingDbReader
             PostmanPat postman = new PostmanPat(WebServicesPort, WebServicesAdministration, WebServicesPassword);
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string salesProductDetailsJSON = serializer.Serialize(orderDetails);
+            string requestBody = serializer.Serialize(orderDetails);
 
             Console.WriteLine("Order toevoegen");
-            string salesEntryResult = postman.Post("Order_Toevoegen", salesProductDetailsJSON);
+            string response = postman.Post("Order_Toevoegen", requestBody);
 
             int status = 0;
 
             try {
-                var deserialized = serializer.Deserialize<dynamic>(salesEntryResult);
+                var deserialized = serializer.Deserialize<dynamic>(response);
                 foreach (dynamic r in deserialized)
                 {
                     status = r["OrderNummer"];
@@ -219,7 +219,7 @@ namespace KingDbReader
             }
             catch (Exception e)
             {
-                customerLog(licenseKey, "Error bij toevoegen order", salesEntryResult);
+                customerLog(licenseKey, "Error bij toevoegen order", response);
             }
 
             return status;
@@ -232,16 +232,16 @@ namespace KingDbReader
             product["OrderNummer"] = order_id;
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            string salesProductDetailsJSON = serializer.Serialize(product);
+            string requestBody = serializer.Serialize(product);
 
             Console.WriteLine("Orderregel toevoegen");
-            string salesEntryResult = postman.Post("Order_OrderRegel_Toevoegen", salesProductDetailsJSON);
+            string response = postman.Post("Order_OrderRegel_Toevoegen", requestBody);
 
             int status = 0;
 
             try
             {
-                var deserialized = serializer.Deserialize<dynamic>(salesEntryResult);
+                var deserialized = serializer.Deserialize<dynamic>(response);
                 foreach (dynamic r in deserialized)
                 {
                     status = r["RegelNummer"];
@@ -249,7 +249,7 @@ namespace KingDbReader
             }
             catch (Exception e)
             {
-                customerLog(licenseKey, "Error bij toevoegen orderregel", salesEntryResult);
+                customerLog(licenseKey, "Error bij toevoegen orderregel", response);
             }
 
             return status;
@@ -259,12 +259,12 @@ namespace KingDbReader
         {
             PostmanPat postman = new PostmanPat(WebServicesPort, WebServicesAdministration, WebServicesPassword);
 
-            string request_body = "{\"OrderNummer\":" + order_id + "}";
+            string requestBody = "{\"OrderNummer\":" + order_id + "}";
 
             Console.WriteLine("Order Lock vrijgeven");
-            string salesEntryResult = postman.Post("Order_LockVrijgeven", request_body);
+            string response = postman.Post("Order_LockVrijgeven", requestBody);
 
-            return salesEntryResult;
+            return response;
         }
     }
 }
