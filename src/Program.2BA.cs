@@ -26,8 +26,7 @@ namespace KingDbReader {
             // ENSURE WE ARE CONNECTED TO THE KING WEBSERVICES AND THEY ARE AVAILABLE
             try
             {
-                WebClient x = new WebClient();
-                string source = x.DownloadString("http://localhost:" + WebServicesPort);
+                new WebClient().DownloadString("http://localhost:" + WebServicesPort);
             }
             catch (Exception)
             {
@@ -42,8 +41,7 @@ namespace KingDbReader {
             // CHECK FOR 2BA SUPPLIERS
             try
             {
-                WebClient in2ba = new WebClient();
-                string source = in2ba.DownloadString(UpdateURL + "&request=2ba_suppliers").ToString();
+                string source = new WebClient().DownloadString(UpdateURL + "&request=2ba_suppliers");
                 if (source != "[]")
                 {
                     JavaScriptSerializer json2ba = new JavaScriptSerializer();
@@ -73,8 +71,7 @@ namespace KingDbReader {
             iResult = 0;
             try
             {
-                WebClient in2ba = new WebClient();
-                string source = in2ba.DownloadString(UpdateURL + "&request=2ba_featuretypes").ToString();
+                string source = new WebClient().DownloadString(UpdateURL + "&request=2ba_featuretypes");
                 if (source != "[]")
                 {
                     JavaScriptSerializer json2ba = new JavaScriptSerializer();
@@ -103,8 +100,7 @@ namespace KingDbReader {
             iResult = 0;
             try
             {
-                WebClient in2ba = new WebClient();                
-                string source = in2ba.DownloadString(UpdateURL + "&request=2ba_products").ToString();
+                string source = new WebClient().DownloadString(UpdateURL + "&request=2ba_products");
                 if (source != "[]")
                 {
                     JavaScriptSerializer json2ba = new JavaScriptSerializer();                
@@ -182,8 +178,7 @@ namespace KingDbReader {
             iResult = 0;
             try
             {
-                WebClient in2ba = new WebClient();
-                string source = in2ba.DownloadString(UpdateURL + "&request=2ba_purchaseunits").ToString();
+                string source = new WebClient().DownloadString(UpdateURL + "&request=2ba_purchaseunits");
                 if (source != "[]")
                 {
                     JavaScriptSerializer json2ba = new JavaScriptSerializer();

@@ -14,7 +14,6 @@ namespace KingDbReader
     {
         private static string ReadTableAsStringFromDatabase(string configDatabase, string configUsername, string configPassword, string dbTable, string licenseKey, bool debugMode, int requestRows, int skipRows, bool getCount, string overruleCondition = "")
         {
-            Stopwatch stopwatch = new Stopwatch();
             string result = "";
             try
             {
@@ -248,8 +247,7 @@ namespace KingDbReader
                     string[] columnNames = new string[fieldCount];
                     for (int i = 0; i < fieldCount; i++)
                     {
-                        string columnName = dr.GetName(i);
-                        columnNames[i] = columnName.ToString();
+                        columnNames[i] = dr.GetName(i);
                     }
                     while (dr.Read())
                     {
@@ -359,8 +357,7 @@ namespace KingDbReader
                 string[] columnNames = new string[fieldCount];
                 for (int i = 0; i < fieldCount; i++)
                 {
-                    string columnName = dr.GetName(i);
-                    columnNames[i] = columnName.ToString();
+                    columnNames[i] = dr.GetName(i);
                 }
                 string fileName = "";
                 string imageId = "";
@@ -381,14 +378,14 @@ namespace KingDbReader
                         {
 
                         }
-                        if (value.ToString().Length > 0 || i == 0)
+                        if (value.Length > 0 || i == 0)
                         {
                             if (columnNames[i] == "ArtAfbeeldingKlein" || columnNames[i] == "ArtAfbeeldingGroot")
                             {
-                                fileName = configImageFolder + "\\" + value.ToString();
+                                fileName = configImageFolder + "\\" + value;
                                 try
                                 {
-                                    value = Convert.ToBase64String(File.ReadAllBytes(fileName)).ToString();
+                                    value = Convert.ToBase64String(File.ReadAllBytes(fileName));
                                     result = result + "\t\t<" + columnNames[i] + ">" + value + "</" + columnNames[i] + ">\n";
                                 }
                                 catch (Exception ex)
@@ -404,9 +401,9 @@ namespace KingDbReader
                             {
                                 if (columnNames[i] == "ArtGid")
                                 {
-                                    imageId = value.ToString();
+                                    imageId = value;
                                 }
-                                result = result + "\t\t<" + columnNames[i] + ">" + Base64Encode(value).ToString() + "</" + columnNames[i] + ">\n";
+                                result = result + "\t\t<" + columnNames[i] + ">" + Base64Encode(value) + "</" + columnNames[i] + ">\n";
                             }
                         }
                     }
@@ -454,7 +451,7 @@ namespace KingDbReader
             string rubrieken = "[]";
             try
             {
-                rubrieken = new WebClient().DownloadString(configReportUrl + "?key=" + configLicenseKey + "&mode=getAfbeeldingVrijeRubrieken").ToString();
+                rubrieken = new WebClient().DownloadString(configReportUrl + "?key=" + configLicenseKey + "&mode=getAfbeeldingVrijeRubrieken");
                 customerLog(configLicenseKey, "Debug", "Vrije rubrieken afb:" + rubrieken);
 
             }
@@ -515,7 +512,7 @@ namespace KingDbReader
                         // iterate through the array
                         foreach (string currentRubriek in rubriekArray["rubrieken"])
                         {
-                            catId = (string)currentRubriek;
+                            catId = currentRubriek;
                             if (!Regex.IsMatch(catId, "^[A-Za-z0-9_]+$"))
                             {
                                 customerLog(configLicenseKey, "Error", "Vrije rubrieken afb ongeldige rubriek: " + catId);
@@ -546,7 +543,7 @@ namespace KingDbReader
 
                                         if (File.Exists(vrValue))
                                         {
-                                            string fileContentValue = Convert.ToBase64String(File.ReadAllBytes(vrValue)).ToString();
+                                            string fileContentValue = Convert.ToBase64String(File.ReadAllBytes(vrValue));
 
                                             result = result + "\t<vr>" + catId + "</vr>\n";
                                             result = result + "\t<image>"+fileContentValue+"</image>\n"; 
@@ -612,7 +609,7 @@ namespace KingDbReader
             string rubrieken = "[]";
             try
             {
-                rubrieken = new WebClient().DownloadString(configReportUrl + "?key=" + configLicenseKey + "&mode=getBestandVrijeRubrieken").ToString();
+                rubrieken = new WebClient().DownloadString(configReportUrl + "?key=" + configLicenseKey + "&mode=getBestandVrijeRubrieken");
                 customerLog(configLicenseKey, "Debug", "Vrije rubrieken bestanden:" + rubrieken);
 
             }
@@ -670,7 +667,7 @@ namespace KingDbReader
                         // iterate through the array
                         foreach (string currentRubriek in rubriekArray["rubrieken"])
                         {
-                            catId = (string)currentRubriek;
+                            catId = currentRubriek;
                             if (!Regex.IsMatch(catId, "^[A-Za-z0-9_]+$"))
                             {
                                 customerLog(configLicenseKey, "Error", "Vrije rubrieken file ongeldige rubriek: " + catId);
@@ -701,7 +698,7 @@ namespace KingDbReader
 
                                         if (File.Exists(vrValue))
                                         {
-                                            string fileContentValue = Convert.ToBase64String(File.ReadAllBytes(vrValue)).ToString();
+                                            string fileContentValue = Convert.ToBase64String(File.ReadAllBytes(vrValue));
                                             result = result + "\t<vr>" + catId + "</vr>\n";
                                             result = result + "\t<filename>" + vrValue + "</filename>\n";
                                             result = result + "\t" + "<file>" + fileContentValue + "</file>" + "\n";

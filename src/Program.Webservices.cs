@@ -14,7 +14,7 @@ namespace KingDbReader
             UpdateURL                           = UpdateURL + "?key=" + LicenseKey;
             try
             {
-                new WebClient().DownloadString("http://localhost:" + WebServicesPort).ToString();
+                new WebClient().DownloadString("http://localhost:" + WebServicesPort);
             }
             catch (Exception)
             {
@@ -26,7 +26,7 @@ namespace KingDbReader
             int orderProductID                  = 0;
             try
             {
-                string orders                   = new WebClient().DownloadString(UpdateURL + "&request=verkooporders").ToString();
+                string orders                   = new WebClient().DownloadString(UpdateURL + "&request=verkooporders");
                 if (orders != "[]")
                 {
                     var js                      = new System.Web.Script.Serialization.JavaScriptSerializer();

@@ -255,7 +255,7 @@ namespace KingDbReader
                             if (orderNumber > 0)
                             {
                                 String strResult = "<?xml version=\"1.0\" ?><export_tables>";
-                                strResult += ReadTableAsStringFromDatabase(config.Database, config.Username, config.Password, "tabOrderKop", config.LicenseKey, IsDebugMode, 0, 0, false, "WHERE OrkNummer = " + orderNumber.ToString());
+                                strResult += ReadTableAsStringFromDatabase(config.Database, config.Username, config.Password, "tabOrderKop", config.LicenseKey, IsDebugMode, 0, 0, false, "WHERE OrkNummer = " + orderNumber);
                                 strResult += "</export_tables>";
 
                                 using (WebClient wb1 = new WebClient())
@@ -263,13 +263,12 @@ namespace KingDbReader
                                     NameValueCollection data1 = new NameValueCollection();
                                     data1["xml"] = Base64Encode(strResult);
 
-                                    var response1 = wb1.UploadValues(config.ReportURL + "?key=" + config.LicenseKey, "POST", data1);
-                                    String responseString1 = Encoding.UTF8.GetString(response1);
+                                    wb1.UploadValues(config.ReportURL + "?key=" + config.LicenseKey, "POST", data1);
                                     customerLog(config.LicenseKey, "Sync", "Nieuwe orderkop opgehaald");
                                 }
 
                                 strResult = "<?xml version=\"1.0\" ?><export_tables>";
-                                strResult += ReadTableAsStringFromDatabase(config.Database, config.Username, config.Password, "tabOrderRegel", config.LicenseKey, IsDebugMode, 0, 0, false, "WHERE OrrOrkGid = (SELECT OrkGid FROM kingSystem.tabOrderKop WHERE OrkNummer = " + orderNumber.ToString() + ")");
+                                strResult += ReadTableAsStringFromDatabase(config.Database, config.Username, config.Password, "tabOrderRegel", config.LicenseKey, IsDebugMode, 0, 0, false, "WHERE OrrOrkGid = (SELECT OrkGid FROM kingSystem.tabOrderKop WHERE OrkNummer = " + orderNumber + ")");
                                 strResult += "</export_tables>";
 
                                 using (WebClient wb1 = new WebClient())
@@ -277,8 +276,7 @@ namespace KingDbReader
                                     NameValueCollection data1 = new NameValueCollection();
                                     data1["xml"] = Base64Encode(strResult);
 
-                                    var response1 = wb1.UploadValues(config.ReportURL + "?key=" + config.LicenseKey, "POST", data1);
-                                    String responseString1 = Encoding.UTF8.GetString(response1);
+                                    wb1.UploadValues(config.ReportURL + "?key=" + config.LicenseKey, "POST", data1);
                                     customerLog(config.LicenseKey, "Sync", "Nieuwe orderregels opgehaald");
                                 }
                             }
@@ -526,8 +524,7 @@ namespace KingDbReader
                 data["metadata_license_key"] = license;
                 data["key"] = key;
                 data["value"] = value;
-                var response = wb.UploadValues(LicenseServer + "/license/addCustomerLog", "POST", data);
-                String responseString = Encoding.UTF8.GetString(response);
+                wb.UploadValues(LicenseServer + "/license/addCustomerLog", "POST", data);
             }
 
             return true;
@@ -598,8 +595,7 @@ namespace KingDbReader
 
                 for (int i = 0; i < count; i++)
                 {
-                    string str = DbReader.GetName(i);
-                    colname[i] = str.ToString();
+                    colname[i] = DbReader.GetName(i);
                 }
 
                 while (DbReader.Read())
@@ -617,9 +613,9 @@ namespace KingDbReader
                             return ex.ToString();
                         }
 
-                        if (result.ToString().Length > 0 || x == 0)
+                        if (result.Length > 0 || x == 0)
                         {
-                            output = output + colname[x] + ": " + result.ToString() + "\n";
+                            output = output + colname[x] + ": " + result + "\n";
                         }
                     }
                 }
@@ -635,8 +631,6 @@ namespace KingDbReader
 
         private static String getAllIdsFromTable(String configDatabase, String configUsername, String configPassword, String dbTable, String licenseKey, Boolean debugMode, int requestRows, int skipRows, Boolean getCount)
         {
-            Stopwatch sw = new Stopwatch();
-
             String output = "";
 
             try

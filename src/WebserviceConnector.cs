@@ -27,9 +27,7 @@ namespace KingDbReader
                 nvc.Add("key", key);
                 nvc.Add("value", value);
 
-                byte[] responsebytes = myWebClient.UploadValues(Program.LicenseServer + "/license/addCustomerLog", "POST", nvc);
-
-                string result = System.Text.Encoding.UTF8.GetString(responsebytes);
+                myWebClient.UploadValues(Program.LicenseServer + "/license/addCustomerLog", "POST", nvc);
             }
             return true;
         }
@@ -131,8 +129,7 @@ namespace KingDbReader
                 var deserialized = serializer.Deserialize<dynamic>(response);
                 foreach (dynamic r in deserialized)
                 {
-                    int msg_status = r["Status"];
-                    status = msg_status;
+                    status = r["Status"];
                 }
             }
             catch (Exception e)
@@ -160,8 +157,7 @@ namespace KingDbReader
                 var deserialized = serializer.Deserialize<dynamic>(response);
                 foreach (dynamic r in deserialized)
                 {
-                    int msg_status = r["Status"];
-                    status = msg_status;
+                    status = r["Status"];
                 }
             }
             catch (Exception e)
