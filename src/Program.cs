@@ -118,8 +118,8 @@ namespace KingDbReader
                     Console.WriteLine("EVBEFEN Connect is geinstalleerd op locatie: C:\\Evbefen\\KING-DatabaseReader\\KingDbReader.exe");
                     Console.ReadLine();
 
-                    File.Delete("C:\\Evbefen\\KING-DatabaseReader\\UpdateData\\previous.exe");
-                    File.Move(Environment.GetCommandLineArgs()[0], "C:\\Evbefen\\KING-DatabaseReader\\UpdateData\\previous.exe");
+                    File.Delete(updateFolderPath + "previous.exe");
+                    File.Move(Environment.GetCommandLineArgs()[0], updateFolderPath + "previous.exe");
                     Environment.Exit(0);
                 }
                 else
@@ -131,12 +131,12 @@ namespace KingDbReader
                     Console.WriteLine("AUTOMATISCHE UPDATES\n\nVerbinding maken met update-server...");
                     try
                     {
-                        File.Delete("C:\\Evbefen\\KING-DatabaseReader\\UpdateData\\update.exe");
+                        File.Delete(updateFolderPath + "update.exe");
                         WebClient wcExe = new System.Net.WebClient();
-                        wcExe.DownloadFile(LicenseServer + "/release/getLatest", "C:\\Evbefen\\KING-DatabaseReader\\UpdateData\\update.exe");
+                        wcExe.DownloadFile(LicenseServer + "/release/getLatest", updateFolderPath + "update.exe");
 
                         String strCurrentVersion = AssemblyName.GetAssemblyName(programFilePath).Version.ToString();
-                        strLatestVersion = AssemblyName.GetAssemblyName("C:\\Evbefen\\KING-DatabaseReader\\UpdateData\\update.exe").Version.ToString();
+                        strLatestVersion = AssemblyName.GetAssemblyName(updateFolderPath + "update.exe").Version.ToString();
 
                         currentAppVersion = new Version(strCurrentVersion);
                         remoteAppVersion = new Version(strLatestVersion);
@@ -154,10 +154,10 @@ namespace KingDbReader
                     {
                         Console.WriteLine("Update gevonden, installeren...");
 
-                        File.Delete("C:\\Evbefen\\KING-DatabaseReader\\UpdateData\\previous.exe");
-                        File.Move(programFilePath, "C:\\Evbefen\\KING-DatabaseReader\\UpdateData\\previous.exe");
+                        File.Delete(updateFolderPath + "previous.exe");
+                        File.Move(programFilePath, updateFolderPath + "previous.exe");
 
-                        File.Copy("C:\\Evbefen\\KING-DatabaseReader\\UpdateData\\update.exe", programFilePath);
+                        File.Copy(updateFolderPath + "update.exe", programFilePath);
                         Console.WriteLine("King Database Reader heeft de update (" + strLatestVersion + ") geinstalleerd.");
                     }
                     else
@@ -209,7 +209,7 @@ namespace KingDbReader
             int totalRows = 0;
             int defaultRowsPerRequest = 50;
             int requests = 1;
-            int rowsPerRequest = 50;
+            int rowsPerRequest = defaultRowsPerRequest;
 
             try
             {
